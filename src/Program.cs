@@ -220,6 +220,16 @@ namespace SBE41Gen2
                     SBE41Timer = new Timer(new TimerCallback(TorvonoPT), null, 500, SBE41SamplePeriod);
 
                     break;
+                case "HWCommandPOnly":
+                    Debug.Print("Starting Torvono's P only sequence");
+                    SBE41Timer = new Timer(new TimerCallback(TorvonoPOnly), null, 500, SBE41SamplePeriod);
+
+                    break;
+                case "HWCommandPTS":
+                    Debug.Print("Starting Torvono's PTS sequence");
+                    SBE41Timer = new Timer(new TimerCallback(TorvonoPTS), null, 500, SBE41SamplePeriod);
+
+                    break;
             }
         }
 
@@ -264,7 +274,6 @@ namespace SBE41Gen2
                     // Reset for the next line so its first byte lands at index 0.
                     CTDPortInBytesIndex = 0;
                     Array.Clear(CTDPortInBytes, 0, CTDPortInBytes.Length);
-                    Array.Clear(CTDPortReadBytes, 0, CTDPortReadBytes.Length);
 
                 }
 
@@ -288,28 +297,28 @@ namespace SBE41Gen2
                     serialTX = new OutputPort((Cpu.Pin)7, Space);
                     Mode.Write(Mark);
                     timerState = 1;
-                    SBE41Timer.Change(0, 100);
+                    SBE41Timer.Change(100, 0);
                     break;
                 case 1:
                     DR.Write(Mark);
                     timerState = 2;
-                    SBE41Timer.Change(0, 50);
+                    SBE41Timer.Change(50, 0);
                     break;
                 case 2:
                     DR.Write(Space);
                     timerState = 3;
-                    SBE41Timer.Change(0, 50);
+                    SBE41Timer.Change(50, 0);
                     break;
                 case 3:
                     Mode.Write(Space);
                     timerState = 4;
-                    SBE41Timer.Change(0, 200);
+                    SBE41Timer.Change(200, 0);
                     break;
                 case 4:
                     serialTX.Dispose();
                     SBE41Port.Open();
                     timerState = 0;
-                    SBE41Timer.Change(0, SBE41SamplePeriod - 400);
+                    SBE41Timer.Change(SBE41SamplePeriod - 400, 0);
                     break;
             }
         }
@@ -317,8 +326,8 @@ namespace SBE41Gen2
         /// <summary>
         /// This is a timer state machine that triggers a sample by using the serial TX pin as a
         /// GPIO. The port must be closed before pin 7 can be taken as an OutputPort, and that
-        /// OutputPort must be disposed before the port is reopened. Each Change(0, n) makes the
-        /// next step run n ms later. With a 5000 ms period, the steps take 100 + 50 + 50 + 200 =
+        /// OutputPort must be disposed before the port is reopened. Each Change(n, 0) runs the
+        /// next step once, n ms later. With a 5000 ms period, the steps take 100 + 50 + 50 + 200 =
         /// 400 ms, and the last step waits 4600 ms.
         /// </summary>
         private static void TorvonoPT(object state)
@@ -332,31 +341,31 @@ namespace SBE41Gen2
                     serialTX = new OutputPort((Cpu.Pin)7, Mark);
                     Mode.Write(Mark);
                     timerState = 1;
-                    SBE41Timer.Change(0, 100);
+                    SBE41Timer.Change(100, 0);
                     break;
                 case 1:
                     serialTX.Write(Mark);
                     timerState = 2;
                     // DR is pulsed Mark for 50 ms while TX and Mode are both held at Mark.
                     DR.Write(Mark);
-                    SBE41Timer.Change(0, 50);
+                    SBE41Timer.Change(50, 0);
                     break;
                 case 2:
                     DR.Write(Space);
                     timerState = 3;
-                    SBE41Timer.Change(0, 50);
+                    SBE41Timer.Change(50, 0);
                     break;
                 case 3:
                     Mode.Write(Space);
                     timerState = 4;
-                    SBE41Timer.Change(0, 200);
+                    SBE41Timer.Change(200, 0);
                     break;
                 case 4:
                     serialTX.Dispose();
                     // Reopening the port lets the sample reply reach CTDPortDataReceived.
                     SBE41Port.Open();
                     timerState = 0;
-                    SBE41Timer.Change(0, SBE41SamplePeriod - 400);
+                    SBE41Timer.Change(SBE41SamplePeriod - 400, 0);
                     break;
             }
         }
@@ -375,28 +384,28 @@ namespace SBE41Gen2
                     serialTX = new OutputPort((Cpu.Pin)7, Space);
                     Mode.Write(Mark);
                     timerState = 1;
-                    SBE41Timer.Change(0, 100);
+                    SBE41Timer.Change(100, 0);
                     break;
                 case 1:
                     timerState = 2;
                     DR.Write(Mark);
-                    SBE41Timer.Change(0, 50);
+                    SBE41Timer.Change(50, 0);
                     break;
                 case 2:
                     DR.Write(Space);
                     timerState = 3;
-                    SBE41Timer.Change(0, 500);
+                    SBE41Timer.Change(500, 0);
                     break;
                 case 3:
                     Mode.Write(Space);
                     timerState = 4;
-                    SBE41Timer.Change(0, 200);
+                    SBE41Timer.Change(200, 0);
                     break;
                 case 4:
                     serialTX.Dispose();
                     SBE41Port.Open();
                     timerState = 0;
-                    SBE41Timer.Change(0, SBE41SamplePeriod - 400);
+                    SBE41Timer.Change(SBE41SamplePeriod - 400, 0);
                     break;
             }
         }

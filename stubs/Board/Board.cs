@@ -1,0 +1,90 @@
+// Stand-in for the GHI board's .NET Micro Framework libraries (Microsoft.SPOT, Microsoft.SPOT.Hardware,
+// GHI.Premium.Hardware). The board is a device: these classes only let the program run on this machine,
+// printing each pin level to standard output instead of driving a pin.
+using System;
+using System.Collections.Generic;
+using System.Resources;
+
+namespace Microsoft.SPOT
+{
+    public static class Debug
+    {
+        public static void Print(string text)
+        {
+            Console.WriteLine(text);
+        }
+    }
+
+    public class ResourceUtility : Attribute
+    {
+        public enum AccessSpecifier { Internal }
+
+        public ResourceUtility(AccessSpecifier access)
+        {
+        }
+
+        public static object GetObject(ResourceManager manager, Enum id)
+        {
+            return manager.GetObject(id.ToString());
+        }
+    }
+}
+
+namespace Microsoft.SPOT.Hardware
+{
+    public static class Cpu
+    {
+        public enum Pin { }
+    }
+
+    /// <summary>A pin driven as an output. A pin is held by one OutputPort until it is disposed.</summary>
+    public class OutputPort : IDisposable
+    {
+        private static readonly HashSet<Cpu.Pin> reserved = new HashSet<Cpu.Pin>();
+        private readonly Cpu.Pin pin;
+
+        public OutputPort(Cpu.Pin pin, bool initialState)
+        {
+            lock (reserved)
+            {
+                if (!reserved.Add(pin))
+                    throw new InvalidOperationException("Pin " + (int)pin + " is already in use");
+            }
+            this.pin = pin;
+            Write(initialState);
+        }
+
+        public void Write(bool state)
+        {
+            Console.WriteLine("Pin " + (int)pin + " = " + state);
+        }
+
+        public void Dispose()
+        {
+            lock (reserved) reserved.Remove(pin);
+        }
+    }
+
+    public static class Utility
+    {
+        /// <summary>The board's local time. This machine's clock is never changed.</summary>
+        public static DateTime LocalTime;
+
+        public static void SetLocalTime(DateTime time)
+        {
+            LocalTime = time;
+            Console.WriteLine("Local time set to " + time.ToString("yyyy-MM-dd HH:mm:ss"));
+        }
+    }
+}
+
+namespace GHI.Premium.Hardware
+{
+    public static class RealTimeClock
+    {
+        public static DateTime GetTime()
+        {
+            return DateTime.Now;
+        }
+    }
+}
