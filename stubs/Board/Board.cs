@@ -2,7 +2,6 @@
 // GHI.Premium.Hardware). The board is a device: these classes only let the program run on this machine,
 // printing each pin level to standard output instead of driving a pin.
 using System;
-using System.Collections.Generic;
 using System.Resources;
 
 namespace Microsoft.SPOT
@@ -37,19 +36,13 @@ namespace Microsoft.SPOT.Hardware
         public enum Pin { }
     }
 
-    /// <summary>A pin driven as an output. A pin is held by one OutputPort until it is disposed.</summary>
+    /// <summary>A pin driven as an output: each level set is printed instead.</summary>
     public class OutputPort : IDisposable
     {
-        private static readonly HashSet<Cpu.Pin> reserved = new HashSet<Cpu.Pin>();
         private readonly Cpu.Pin pin;
 
         public OutputPort(Cpu.Pin pin, bool initialState)
         {
-            lock (reserved)
-            {
-                if (!reserved.Add(pin))
-                    throw new InvalidOperationException("Pin " + (int)pin + " is already in use");
-            }
             this.pin = pin;
             Write(initialState);
         }
@@ -59,9 +52,9 @@ namespace Microsoft.SPOT.Hardware
             Console.WriteLine("Pin " + (int)pin + " = " + state);
         }
 
+        /// <summary>Releases the pin; the stand-in holds nothing for it.</summary>
         public void Dispose()
         {
-            lock (reserved) reserved.Remove(pin);
         }
     }
 
