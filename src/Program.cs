@@ -43,7 +43,7 @@ namespace SBE41Gen2
         private static StringBuilder crlf = new StringBuilder("\r\n");
         private static StringBuilder startProfile0 = new StringBuilder("startprofile0\r");
         private static StringBuilder stopProfile = new StringBuilder("stopprofile\r");
-        private static StringBuilder pts = new StringBuilder("pts\n");
+        private static StringBuilder pts = new StringBuilder("pts\r");
         private static StringBuilder fp = new StringBuilder("fp\r");
         private static StringBuilder powerDown = new StringBuilder("qsr\r");
         private static StringBuilder pcutoff1 = new StringBuilder("pcutoff=1\r");
@@ -250,6 +250,8 @@ namespace SBE41Gen2
             catch
             {
                 Debug.Print("CTD Read Exception");
+                // Nothing was read, so the buffer still holds the last event's bytes.
+                return;
             }
 
             for (int i = 0; i < CTDPortBytesToRead; ++i)
@@ -423,6 +425,9 @@ namespace SBE41Gen2
             inArrayLength = Array.IndexOf(inArray, (byte)0x00);
             pos = Array.IndexOf(inArray, token);
 
+            // Start from an empty field even when an earlier call threw before the clearing below.
+            Array.Clear(pressureBytes, 0, pressureBytes.Length);
+            pressureBytesIndex = 0;
 
             // Copying starts at the space itself, and Double.Parse accepts the leading whitespace.
             // Only 16 bytes fit in pressureBytes, so a longer field overflows it.
