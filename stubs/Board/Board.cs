@@ -60,12 +60,9 @@ namespace Microsoft.SPOT.Hardware
 
     public static class Utility
     {
-        /// <summary>The board's local time. This machine's clock is never changed.</summary>
-        public static DateTime LocalTime;
-
+        /// <summary>Prints the time that the board's clock is set to. This machine's clock is never changed.</summary>
         public static void SetLocalTime(DateTime time)
         {
-            LocalTime = time;
             Console.WriteLine("Local time set to " + time.ToString("yyyy-MM-dd HH:mm:ss"));
         }
     }
