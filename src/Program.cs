@@ -129,9 +129,9 @@ namespace SBE41Gen2
             }
         }
 
-        static void sendCommand(string test)
+        static void sendCommand(string command)
         {
-            switch (test)
+            switch (command)
             {
                 case "ds":
                     setCommandMode();
